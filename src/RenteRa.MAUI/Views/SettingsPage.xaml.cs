@@ -12,5 +12,7 @@ public partial class SettingsPage : ContentPage
         // Bindings resolve against the context set below, after the XAML loads.
         InitializeComponent();
         BindingContext = vm;
+        // Checks the connection and the content status each time the tab opens.
+        Appearing += async (_, _) => await vm.InitializeAsync();
     }
 }

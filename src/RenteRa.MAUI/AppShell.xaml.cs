@@ -1,0 +1,9 @@
+namespace RenteRa.MAUI;
+
+public partial class AppShell : Shell
+{
+    public AppShell()
+    {
+        InitializeComponent();
+    }
+}
