@@ -172,7 +172,7 @@ public class ApiService
         var resp = await _http.GetAsync("/pdf/info", ct);
         resp.EnsureSuccessStatusCode();
         return await resp.Content.ReadFromJsonAsync<CollectionInfo>(JsonOpts, ct)
-               ?? new CollectionInfo("", 0, (List<string>?)null);
+               ?? new CollectionInfo("", 0, null);
     }
 
     // ── Health ────────────────────────────────────────────────────────────────
