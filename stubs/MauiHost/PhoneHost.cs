@@ -151,8 +151,7 @@ public sealed class PhoneHost
         var line = element switch
         {
             Label label                  => label.Text ?? "",
-            Entry entry                  => $"{Number(entry)} {entry.Placeholder}: {entry.Text}",
-            Editor editor                => $"{Number(editor)} {editor.Placeholder}: {editor.Text}",
+            InputView input              => $"{Number(input)} {input.Placeholder}: {input.Text}",
             Picker picker                => $"{Number(picker)} {picker.Title}: {picker.SelectedItem} ({string.Join(" | ", picker.Items)})",
             Button button                => $"{Number(button)} ({button.Text})" + (button.IsEnabled ? "" : " disabled"),
             RadioButton radio            => $"{Number(radio)} ({(radio.IsChecked ? "•" : " ")}) {radio.Content}",
