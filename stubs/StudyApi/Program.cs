@@ -95,8 +95,9 @@ app.MapPost("/summary", (SummaryRequest body) =>
     var count = body.DetailLevel switch { "brief" => 3, "detailed" => 12, _ => 6 };
     var frequency = material.SelectMany(c => Words(c.Text)).CountBy(w => w).ToDictionary();
     var sentences = material.SelectMany(c => Sentences(c.Text)).Distinct().ToList();
-    var key = sentences.OrderByDescending(s => Words(s).Sum(w => frequency[w]) / (double)(Words(s).Count + 1))
-                       .Take(count).OrderBy(sentences.IndexOf);
+    var key = sentences.Select(s => (Sentence: s, Words: Words(s)))
+                       .OrderByDescending(x => x.Words.Sum(w => frequency[w]) / (double)(x.Words.Count + 1))
+                       .Take(count).Select(x => x.Sentence).OrderBy(sentences.IndexOf);
     var summary = $"## {body.Chapter}\n\n{string.Join("\n", key.Select(s => "- " + s))}";
     return Results.Ok(new { Summary = summary, body.Chapter, body.Subject, body.StudentClass });
 });
@@ -158,9 +159,10 @@ IEnumerable<Chunk> Rank(string query, string? studentClass)
 List<Chunk> OfChapter(string? chapter)
 {
     if (string.IsNullOrWhiteSpace(chapter)) return [];
+    var name = chapter.Trim();
     lock (chunks)
-        return chunks.Where(c => c.Chapter.Contains(chapter.Trim(), StringComparison.OrdinalIgnoreCase)
-                              || c.Text.Contains(chapter.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
+        return chunks.Where(c => c.Chapter.Contains(name, StringComparison.OrdinalIgnoreCase)
+                              || c.Text.Contains(name, StringComparison.OrdinalIgnoreCase)).ToList();
 }
 
 static IEnumerable<string> BestSentences(List<Chunk> best, HashSet<string> wanted, int count) =>
